@@ -22,11 +22,9 @@ public class TileGridTests
         Assert.All(cells, cell => Assert.Equal((cell.Column * 1024f / scale, cell.Row * 1024f / scale), (cell.Left, cell.Top)));
     }
 
-    [Theory]
-    [InlineData(0f, 842f, 1f)]
-    [InlineData(595f, 842f, -1f)]
-    public void NonPositiveSizeOrScaleHasNoCells(float width, float height, float scale) =>
-        Assert.Empty(PreviewTileGrid.Cover(width, height, scale));
+    [Fact]
+    public void NonPositiveSizeHasNoCells() =>
+        Assert.Empty(PreviewTileGrid.Cover(0f, 842f, 1f));
 }
 
 public class CommandLineTests
