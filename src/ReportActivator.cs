@@ -109,9 +109,9 @@ public static class ReportActivator
         ArgumentNullException.ThrowIfNull(names);
         // NonPublic is included so a private or generated binder is found; a report without one is
         // left unbound.
-        var binder = ((object)report).GetType().GetMethod(
+        var binder = report.GetType().GetMethod(
             BindNamesMethodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        binder?.Invoke((object)report, new object[] { names });
+        binder?.Invoke(report, new object[] { names });
     }
 
     /// <summary>
