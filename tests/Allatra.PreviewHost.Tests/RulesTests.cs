@@ -19,7 +19,7 @@ public class TileGridTests
 
         Assert.Equal(count, cells.Count);
         Assert.Equal((right, bottom), (cells[^1].Right, cells[^1].Bottom));
-        Assert.All(cells, cell => Assert.Equal((cell.Column * 1024f / scale, cell.Row * 1024f / scale), (cell.Left, cell.Top)));
+        Assert.All(cells, cell => Assert.Equal((cell.Column * PreviewTileGrid.TileSidePx / scale, cell.Row * PreviewTileGrid.TileSidePx / scale), (cell.Left, cell.Top)));
     }
 
     [Fact]
